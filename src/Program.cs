@@ -36,7 +36,7 @@ internal static class Program
 
     internal static Stream OpenPackage()
     {
-        using var self = File.OpenRead(Environment.ProcessPath!);
+        using var self = File.OpenRead(Application.ExecutablePath);
         var footer = System.Text.Encoding.ASCII.GetBytes(Footer);
         // The executable ends with an 8-byte little-endian payload length followed by the ASCII
         // footer marker; the zip payload sits directly before them. Seeking from the end lets the
@@ -137,7 +137,7 @@ sealed class SetupForm : Form
                 // Removing PSModulePath keeps Windows PowerShell from picking up modules from a
                 // PowerShell 7 host environment.
                 startInfo.Environment.Remove("PSModulePath");
-                foreach (var argument in new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File", Path.Combine(stage, "runtime", "setup-bundled.ps1") }) startInfo.ArgumentList.Add(argument);
+                startInfo.Arguments = "-NoLogo -NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + Path.Combine(stage, "runtime", "setup-bundled.ps1") + "\"";
                 using var process = new Process { StartInfo = startInfo };
                 var output = new System.Collections.Concurrent.ConcurrentQueue<string>();
                 process.OutputDataReceived += (_, e) => { if (e.Data is not null) { output.Enqueue(e.Data); Report(e.Data); } };
@@ -198,6 +198,5 @@ static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }
