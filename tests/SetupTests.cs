@@ -85,9 +85,8 @@ public class SetupTests
     {
         using var setup = Start(Built, "");
         Click(" / ");
-        Click("Chrome$");
         Click("Edge$");
-        // The copy button stands just left of Chrome's.
+        // Clicks Chrome, then the copy button that stands just left of it.
         Click("Chrome$", "mousemove_relative", "--", "-15", "0", "click", "1");
         var clipboard = new ProcessStartInfo("xclip", "-o -selection clipboard") { RedirectStandardOutput = true };
         var copied = Process.Start(clipboard)!.StandardOutput.ReadToEnd();
